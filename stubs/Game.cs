@@ -91,16 +91,19 @@ public class EnemyAI : NetworkBehaviour
         search.currentTargetNode = null;
     }
 
-    // The unsearched nodes, nearest first; when all are searched the search begins again.
+    // A node on this floor; doors and walls between are left to the walk.
+    bool Reachable(GameObject node) => Mathf.Abs(node.transform.position.y - transform.position.y) <= 1f;
+
+    // The unsearched nodes on this floor, nearest first; when all are searched the search begins again.
     void SearchStep(AISearchRoutine search)
     {
         GameObject node = search.currentTargetNode;
-        if (node != null && Vector3.Distance(transform.position, node.transform.position) > 1f) return;
-        if (search.unsearchedNodes.Count == 0) search.unsearchedNodes.AddRange(allAINodes.Where(n => n != null));
-        if (search.unsearchedNodes.Count == 0) return;
-        node = search.unsearchedNodes.OrderBy(n => Vector3.Distance(transform.position, n.transform.position)).First();
-        search.unsearchedNodes.Remove(node);
+        if (node != null && Vector3.Distance(transform.position, node.transform.position) > 1f && Reachable(node)) return;
+        if (!search.unsearchedNodes.Any(Reachable)) search.unsearchedNodes.AddRange(allAINodes.Where(n => n != null && !search.unsearchedNodes.Contains(n)));
+        node = search.unsearchedNodes.Where(Reachable).OrderBy(n => Vector3.Distance(transform.position, n.transform.position)).FirstOrDefault();
         search.currentTargetNode = node;
+        if (node == null) return;
+        search.unsearchedNodes.Remove(node);
         SetDestinationToPosition(node.transform.position);
     }
 
