@@ -25,7 +25,8 @@ namespace Example
 
         PlayerControllerB? Local => GameNetworkManager.Instance.localPlayerController;
 
-        public static void Run(TextReader input)
+        /// <summary>Runs the commands; the plug-ins are loaded from BepInEx/plugins beside this program unless another folder is given.</summary>
+        public static void Run(TextReader input, string? pluginFolder = null)
         {
             Engine.Reset();
             Enemies.registeredEnemies.Clear();
@@ -35,7 +36,7 @@ namespace Example
             new GameObject("RoundManager").AddComponent<RoundManager>();
             new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             new GameObject("HUDManager").AddComponent<HUDManager>();
-            Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
+            Chainloader.LoadPlugins(pluginFolder ?? Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
             string? line;
             while ((line = input.ReadLine()) != null)
             {

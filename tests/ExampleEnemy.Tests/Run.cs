@@ -16,7 +16,7 @@ namespace ExampleEnemy.Tests
         public readonly string Folder;
         public string[] Lines => Output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
 
-        public Run(string script, string? config = null)
+        public Run(string script, string? config = null, string? pluginFolder = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "exampleenemy-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
@@ -28,7 +28,7 @@ namespace ExampleEnemy.Tests
             {
                 Directory.SetCurrentDirectory(Folder);
                 Console.SetOut(output);
-                Host.Run(new StringReader(script));
+                Host.Run(new StringReader(script), pluginFolder);
             }
             finally
             {
