@@ -92,15 +92,17 @@ namespace UnityEngine
                 {
                     if (script && !f.IsPublic) continue;
                     object v = f.GetValue(from);
-                    if (v is Object o) f.SetValue(to, map.TryGetValue(o, out Object m) ? m : o);
-                    else if (v is Array a && typeof(Object).IsAssignableFrom(a.GetType().GetElementType()))
+                    if (v is Object o) v = map.TryGetValue(o, out Object m) ? m : o;
+                    else if (v is Array a)
                     {
                         var copy = (Array)a.Clone();
                         for (int i = 0; i < copy.Length; i++)
                             if (copy.GetValue(i) is Object e && map.TryGetValue(e, out Object me)) copy.SetValue(me, i);
-                        f.SetValue(to, copy);
+                        v = copy;
                     }
-                    else if (!script || v == null || v is string || f.FieldType.IsValueType || v is Array) f.SetValue(to, v is Array arr ? arr.Clone() : v);
+                    // A script's other class fields stay as its constructor made them, not shared with the original.
+                    else if (script && v != null && !(v is string) && !f.FieldType.IsValueType) continue;
+                    f.SetValue(to, v);
                 }
             }
         }

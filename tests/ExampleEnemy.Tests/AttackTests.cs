@@ -74,9 +74,9 @@ namespace ExampleEnemy.Tests
             Assert.Equal(lunge + 0.68f, run.Times("play thud").Single(), 2);
             Assert.Equal(lunge + 0.68f, run.Times("player 0: 50 damage").Single(), 2);
             Assert.Contains(lunge + 0.68f, run.Times("camera shake Big"));
-            Assert.Empty(run.Times("play bite").Where(t => t < lunge + 3.8f));
+            Assert.DoesNotContain(run.Times("play bite"), t => t < lunge + 3.8f);
             Assert.NotEmpty(run.Times("play bite"));
-            Assert.Empty(run.Times("play lunge").Where(t => t > lunge && t < lunge + 10f));
+            Assert.DoesNotContain(run.Times("play lunge"), t => t > lunge && t < lunge + 10f);
 
             var miss = new Run(Level + "wait 2.7\ngoto 0 0 30\nwait 8\n", "[Behaviour]\nLungeChance = 1\n");
             float missed = miss.Times("play lunge").Single();
