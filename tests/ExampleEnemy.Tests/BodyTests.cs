@@ -82,6 +82,11 @@ namespace ExampleEnemy.Tests
 
             var off = new Run(level + "wait 0.12\nflashlight off\nwait 0.04\nstatus\n");
             Assert.Equal("2.00", off.Status(0, "flashlight"));
+
+            var destroyed = new Run(level + "wait 0.1\nstatus\n");
+            Assert.Equal("0.00", destroyed.Status(0, "flashlight"));
+            UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<EnemyAI>().gameObject);
+            Assert.Equal(2f, UnityEngine.Object.FindObjectOfType<FlashlightItem>().flashlightBulb.intensity);
         }
     }
 }

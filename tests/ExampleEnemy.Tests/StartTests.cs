@@ -30,6 +30,13 @@ namespace ExampleEnemy.Tests
                 Assert.NotNull(get.Invoke(null, new object[] { name }));
             Assert.Null(get.Invoke(null, new object[] { "missing" }));
             Assert.Equal("Roaming", run.Status(0, "state"));
+
+            string folder = Path.Combine(run.Folder, "plugins");
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "ExampleEnemy", "ExampleEnemy.dll"), Path.Combine(folder, "ExampleEnemy.dll"));
+            var noBundle = new Run("", null, folder);
+            noBundle.Check(noBundle.Output.Contains("[Error  :ExampleEnemy] Failed to load custom assets"), "error logged");
+            Assert.Empty(Enemies.registeredEnemies);
         }
 
         [Fact]
