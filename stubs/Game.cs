@@ -51,7 +51,6 @@ public class EnemyAI : NetworkBehaviour
     public bool useSecondaryAudiosOnAnimatedObjects;
     public bool inSpecialAnimation;
     public Vector3 serverPosition;
-    public float AIIntervalTime = 0.2f;
     float intervalTimer;
 
     public virtual void Start()
@@ -69,7 +68,7 @@ public class EnemyAI : NetworkBehaviour
         if (stunNormalizedTimer > 0f) stunNormalizedTimer = Mathf.Max(0f, stunNormalizedTimer - Time.deltaTime);
         intervalTimer -= Time.deltaTime;
         if (intervalTimer > 0f || !IsOwner) return;
-        intervalTimer = AIIntervalTime;
+        intervalTimer = 0.2f;
         DoAIInterval();
     }
 
@@ -78,14 +77,14 @@ public class EnemyAI : NetworkBehaviour
         if (currentSearch.inProgress) SearchStep(currentSearch);
     }
 
-    public void StartSearch(Vector3 startOfSearch, AISearchRoutine newSearch = null)
+    public void StartSearch(Vector3 startOfSearch)
     {
-        currentSearch = newSearch ?? new AISearchRoutine();
+        currentSearch = new AISearchRoutine();
         currentSearch.inProgress = true;
         SearchStep(currentSearch);
     }
 
-    public void StopSearch(AISearchRoutine search, bool clear = true)
+    public void StopSearch(AISearchRoutine search)
     {
         search.inProgress = false;
         search.currentTargetNode = null;

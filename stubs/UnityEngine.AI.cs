@@ -55,8 +55,6 @@ namespace UnityEngine.AI
 
         public bool isOnNavMesh => enabled && Physics.Raycast(transform.position + Vector3.up * KneeHeight, Vector3.down, out _, KneeHeight + 0.6f, ~0, QueryTriggerInteraction.Ignore);
 
-        public Vector3 destination { get => hasPath ? target : transform.position; set => SetDestination(value); }
-
         public bool SetDestination(Vector3 position)
         {
             target = position;
