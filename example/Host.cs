@@ -202,7 +202,7 @@ namespace Example
         Transform? Bone(string boneName) =>
             NeedCreature().GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == boneName);
 
-        Vector3 Chest() => Bone("Chest")?.position ?? creature!.transform.position + Vector3.up * 1.7f;
+        Vector3 Chest() => Bone("Chest")!.position;
 
         static string V(Vector3 v) => v.ToString();
 

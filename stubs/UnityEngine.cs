@@ -507,21 +507,23 @@ namespace UnityEngine
             enter = float.NegativeInfinity;
             axis = 0;
             float exit = float.PositiveInfinity;
-            float[] os = { o.x, o.y, o.z }, ds = { d.x, d.y, d.z }, mins = { min.x, min.y, min.z }, maxs = { max.x, max.y, max.z };
             for (int i = 0; i < 3; i++)
             {
-                if (Math.Abs(ds[i]) < 1e-8f)
+                float oi = Axis(o, i), di = Axis(d, i), lo = Axis(min, i), hi = Axis(max, i);
+                if (Math.Abs(di) < 1e-8f)
                 {
-                    if (os[i] < mins[i] || os[i] > maxs[i]) return false;
+                    if (oi < lo || oi > hi) return false;
                     continue;
                 }
-                float t1 = (mins[i] - os[i]) / ds[i], t2 = (maxs[i] - os[i]) / ds[i];
+                float t1 = (lo - oi) / di, t2 = (hi - oi) / di;
                 if (t1 > t2) (t1, t2) = (t2, t1);
                 if (t1 > enter) { enter = t1; axis = i; }
                 exit = Math.Min(exit, t2);
             }
             return enter >= 0f && enter <= exit;
         }
+
+        static float Axis(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Raycast(start, end - start, out _, (end - start).magnitude, layerMask, queryTriggerInteraction);

@@ -61,11 +61,8 @@ namespace ExampleEnemy.Tests
             float[] steps = run.Times("SFX: play step");
             Assert.All(steps.Zip(steps.Skip(1), (a, b) => b - a).Skip(1), gap => Assert.InRange(gap, 0.38f, 0.42f));
 
-            string folder = Path.Combine(run.Folder, "plugins");
-            string built = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "ExampleEnemy");
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(built, "ExampleEnemy.dll"), Path.Combine(folder, "ExampleEnemy.dll"));
-            File.WriteAllLines(Path.Combine(folder, "modassets"), File.ReadAllLines(Path.Combine(built, "modassets"))
+            string folder = run.PluginCopy();
+            File.WriteAllLines(Path.Combine(folder, "modassets"), File.ReadAllLines(Path.Combine(Run.Built, "modassets"))
                 .Where(l => !l.StartsWith("clip death"))
                 .Select(l => l.StartsWith("clip scream") ? "clip oldscream 1.5" : l.Contains("ExampleEnemyAI") ? l + " screamSFX=oldscream" : l));
             var missing = new Run(Room + "player 0 0 10\nspawn 0 0 0\nwait 0.5\naim\nflashlight on\nwait 1\nhit 8\nwait 0.1\nstatus\n", null, folder);

@@ -38,6 +38,17 @@ namespace ExampleEnemy.Tests
             Output = output.ToString();
         }
 
+        /// <summary>A plug-in folder with a copy of the built DLL, for a bundle other than the built one.</summary>
+        public string PluginCopy()
+        {
+            string folder = Path.Combine(Folder, "plugins");
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(Built, "ExampleEnemy.dll"), Path.Combine(folder, "ExampleEnemy.dll"));
+            return folder;
+        }
+
+        public static readonly string Built = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "ExampleEnemy");
+
         public string[] Statuses => Lines.Where(l => l.StartsWith("status ")).ToArray();
 
         /// <summary>A field of the n-th status line (from 0), such as state or scale.</summary>

@@ -31,10 +31,7 @@ namespace ExampleEnemy.Tests
             Assert.Null(get.Invoke(null, new object[] { "missing" }));
             Assert.Equal("Roaming", run.Status(0, "state"));
 
-            string folder = Path.Combine(run.Folder, "plugins");
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "ExampleEnemy", "ExampleEnemy.dll"), Path.Combine(folder, "ExampleEnemy.dll"));
-            var noBundle = new Run("", null, folder);
+            var noBundle = new Run("", null, run.PluginCopy());
             noBundle.Check(noBundle.Output.Contains("[Error  :ExampleEnemy] Failed to load custom assets"), "error logged");
             Assert.Empty(Enemies.registeredEnemies);
         }
