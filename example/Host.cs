@@ -109,8 +109,9 @@ namespace Example
                     foreach (LungProp lung in UnityEngine.Object.FindObjectsOfType<LungProp>()) lung.isLungDocked = false;
                     break;
                 case "breaker":
+                    int levers = int.Parse(w[1], CultureInfo.InvariantCulture);
                     BreakerBox breaker = Place("BreakerBox", Vector3.zero).AddComponent<BreakerBox>();
-                    breaker.leversSwitchedOff = int.Parse(w[1], CultureInfo.InvariantCulture);
+                    breaker.leversSwitchedOff = levers;
                     breaker.breakerBoxHum = breaker.gameObject.AddComponent<AudioSource>();
                     breaker.breakerBoxHum.clip = new AudioClip("breakerhum", 2f);
                     breaker.breakerBoxHum.loop = true;
@@ -128,8 +129,8 @@ namespace Example
                     break;
                 case "aim":
                     NeedCreature();
-                    aim = true;
                     LookAt(Chest());
+                    aim = true;
                     break;
                 case "flashlight":
                     NeedLocal().currentlyHeldObjectServer.isBeingUsed = OnOff(w[1]);

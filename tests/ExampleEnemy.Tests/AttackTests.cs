@@ -22,6 +22,10 @@ namespace ExampleEnemy.Tests
             Assert.Equal(run.Pos(0), run.Pos(1));
             Assert.InRange(run.DistanceTo(3, run.Pos(2)[0], run.Pos(2)[2]), 3.8f, 4.1f);
             Assert.InRange(run.Times("state Roaming").Last() - flash, 6.25f, 6.4f);
+
+            // An aim refused for want of a player does not turn the camera once one stands there.
+            var refused = new Run(Room + "node 0 0 -20\nspawn 0 0 0\naim\nplayer 0 0 10\nflashlight on\nwait 2\n");
+            refused.Check(refused.Output.Contains("malformed command: aim") && refused.Times("play scream").Length == 0, "no flash");
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace ExampleEnemy.Tests
         [Theory]
         [InlineData("apparatus\nspawn 0 0 0\nwait 0.2\npull\n")]
         [InlineData("breaker 1\nspawn 0 0 0\nwait 0.2\n")]
+        [InlineData("breaker one\nbreaker 1\nspawn 0 0 0\nwait 0.2\n")]
         [InlineData("spawn 0 0 0\nwait 0.2\nspawn 5 0 0\nwait 0.2\n")]
         public void LightsOut_PowerStaysOffWhenTakenBrokenOrOffBefore(string cases)
         {
