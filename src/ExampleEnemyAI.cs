@@ -469,8 +469,8 @@ namespace ExampleEnemy
             // ModelHeight. At t = 1 it is about 1.19. The result falls as t rises, which the
             // bisection in DuckFor relies on.
             float lean = DuckLean * t * Mathf.Deg2Rad;
-            return ScreamFreeze * (1f - 0.6f * t)
-                + 0.32f * Mathf.Cos(HumVolume * lean) + 0.28f * Mathf.Cos(0.8f * lean)
+            return 1.3f * (1f - DuckDrop * t)
+                + 0.32f * Mathf.Cos(0.55f * lean) + 0.28f * Mathf.Cos(0.8f * lean)
                 + 0.34f * Mathf.Cos(lean) + 0.3f * Mathf.Cos(0.5f * lean)
                 + 0.12f * Mathf.Sin(lean) + 0.04f;
         }
@@ -606,9 +606,9 @@ namespace ExampleEnemy
         void ApplyDuck()
         {
             // Beim Tueroeffnen duckt sich der Oberkoerper leicht mit.
-            float dFactor = curAttack != AttackKind.None ? 0f : Mathf.Max(duckTarget, FlashTimeNeeded * doorBlend);
+            float dFactor = curAttack != AttackKind.None ? 0f : Mathf.Max(duckTarget, 0.2f * doorBlend);
             // There is no ducking during attacks. An opening door adds a slight duck of
-            // FlashTimeNeeded (0.2) × doorBlend. The blend moves at 4/s during attacks, 2.4/s when
+            // 0.2 × doorBlend. The blend moves at 4/s during attacks, 2.4/s when
             // going down and 1.4/s when rising.
             duck = Mathf.MoveTowards(duck, dFactor, Time.deltaTime * (curAttack != AttackKind.None ? 4f : dFactor > duck ? 2.4f : 1.4f));
             // The feet are saved before the hips move, so the leg IK below can put them back on
@@ -800,7 +800,7 @@ namespace ExampleEnemy
         {
             // Without the bones, the head and chest points fall back to fixed heights that scale
             // with the model.
-            Vector3 head = headBone != null ? headBone.position : transform.position + Vector3.up * RecoverHit * modelScale;
+            Vector3 head = headBone != null ? headBone.position : transform.position + Vector3.up * 2.2f * modelScale;
             Vector3 chest = chestBone != null ? chestBone.position : transform.position + Vector3.up * 1.7f * modelScale;
             foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
             {
@@ -945,8 +945,8 @@ namespace ExampleEnemy
                     // Hands already braced by doorGrab keep their spots.
                     if (crawl && !doorGrab)
                     {
-                        planted[0] = left.point + left.normal * (FlashTimeNeeded * modelScale);
-                        planted[1] = right.point + right.normal * (FlashTimeNeeded * modelScale);
+                        planted[0] = left.point + left.normal * (0.2f * modelScale);
+                        planted[1] = right.point + right.normal * (0.2f * modelScale);
                         // If the arms are not yet blended in, the hands jump to the wall, so they
                         // do not sweep in from old points.
                         if (wallCrawlBlend < 0.05f) { handPos[0] = planted[0]; handPos[1] = planted[1]; }
@@ -1008,7 +1008,7 @@ namespace ExampleEnemy
             // If the ray misses, the hand stays where it was.
             if (Physics.Raycast(origin, side, out RaycastHit hit, reach * 1.15f, Mask, QueryTriggerInteraction.Ignore))
             {
-                planted[hand] = hit.point + hit.normal * (FlashTimeNeeded * modelScale);
+                planted[hand] = hit.point + hit.normal * (0.2f * modelScale);
                 Sfx("slap", 0.7f);
             }
             if (outOfReach < 0) nextHand = 1 - nextHand;
@@ -1132,7 +1132,7 @@ namespace ExampleEnemy
             if (flickerCheckTimer <= 0f && !isEnemyDead && model != null && StartOfRound.Instance != null)
             {
                 flickerCheckTimer = 0.08f;
-                Vector3 head = headBone != null ? headBone.position : transform.position + Vector3.up * RecoverHit * modelScale;
+                Vector3 head = headBone != null ? headBone.position : transform.position + Vector3.up * 2.2f * modelScale;
                 Vector3 chest = chestBone != null ? chestBone.position : transform.position + Vector3.up * 1.7f * modelScale;
                 foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
                 {
@@ -1279,7 +1279,7 @@ namespace ExampleEnemy
             }
             // The lunge is rolled at most once a second. A failed chance or an active cooldown
             // still uses up that second.
-            if (distance < 2.4f * scale && Time.time >= nextLungeRoll)
+            if (distance < LungeRange * scale && Time.time >= nextLungeRoll)
             {
                 nextLungeRoll = Time.time + 1f;
                 if (Time.time < lungeCooldownUntil || UnityEngine.Random.value > Plugin.BoundConfig.LungeChance.Value) return;
@@ -1309,7 +1309,7 @@ namespace ExampleEnemy
                     PlayerControllerB? local = GameNetworkManager.Instance.localPlayerController;
                     // The lunge shakes the camera for players within 12 m, whether they are hit or
                     // not.
-                    if (lunge && local != null && Vector3.Distance(local.transform.position, transform.position) < StalkDetectRange)
+                    if (lunge && local != null && Vector3.Distance(local.transform.position, transform.position) < 12f)
                         HUDManager.Instance.ShakeCamera(ScreenShakeType.Big);
                     if (local != null && IsActivePlayer(local) && InAttackZone(local.transform.position, curAttack))
                     {
@@ -1351,7 +1351,7 @@ namespace ExampleEnemy
             if (Mathf.Abs(toPlayer.y) > 3f) return false;
             float forward = Vector3.Dot(toPlayer, transform.forward);
             float lateral = Mathf.Abs(Vector3.Dot(toPlayer, transform.right));
-            if (kind == AttackKind.Bite) return forward > -0.3f && forward < ArmLength * scale && lateral < 0.5f * scale + 0.3f;
+            if (kind == AttackKind.Bite) return forward > -0.3f && forward < BiteReach * scale && lateral < 0.5f * scale + 0.3f;
             return forward > 0f && forward < LungeReach * scale && lateral < 0.42f * scale + 0.4f;
         }
 
@@ -1447,7 +1447,7 @@ namespace ExampleEnemy
             Vector3 origin = transform.position;
             // At scale 1 the search radius is 3 m. It shrinks to each closer hit, so the nearest
             // closed, unlocked door wins.
-            float radius = RecoverHit + 0.8f * modelScale;
+            float radius = 2.2f + 0.8f * modelScale;
             DoorLock? best = null;
             foreach (DoorLock door in doors)
             {
@@ -1641,7 +1641,7 @@ namespace ExampleEnemy
         {
             // Rejects ladders under 1.2 m. face is the direction the climber looks. It is flipped
             // so it does not point away from the trigger. The standing spot is sampled 0.4 m
-            // behind the bottom, and the landing 0.9 m beyond the top, within 2.5 m (StalkSpeed)
+            // behind the bottom, and the landing 0.9 m beyond the top, within 2.5 m
             // and no more than 1.5 m off in height. If the landing can't be found there, the top
             // itself is tried.
             ladder = default;
@@ -1660,12 +1660,12 @@ namespace ExampleEnemy
             if (beside.magnitude > 0.25f && Vector3.Dot(face, beside.normalized) < -0.3f) face = -face;
             ladder.face = face;
             var filter = new NavMeshQueryFilter { agentTypeID = agent.agentTypeID, areaMask = agent.areaMask };
-            if (!NavMesh.SamplePosition(ladder.bottom - face * 0.4f, out NavMeshHit low, StalkSpeed, filter) ||
+            if (!NavMesh.SamplePosition(ladder.bottom - face * 0.4f, out NavMeshHit low, 2.5f, filter) ||
                 Mathf.Abs(low.position.y - ladder.bottom.y) > 1.5f) return false;
-            if (!NavMesh.SamplePosition(ladder.top + face * (0.2f + 0.7f), out NavMeshHit high, StalkSpeed, filter) ||
+            if (!NavMesh.SamplePosition(ladder.top + face * (0.2f + 0.7f), out NavMeshHit high, 2.5f, filter) ||
                 Mathf.Abs(high.position.y - ladder.top.y) > 1.5f)
             {
-                if (!NavMesh.SamplePosition(ladder.top, out high, StalkSpeed, filter) ||
+                if (!NavMesh.SamplePosition(ladder.top, out high, 2.5f, filter) ||
                     Mathf.Abs(high.position.y - ladder.top.y) > 1.5f) return false;
             }
             // Both ends must end up at least 1.2 m apart in height on the NavMesh.
@@ -1765,13 +1765,13 @@ namespace ExampleEnemy
             if (goalLadder == null)
             {
                 // While roaming, the first ladder trip comes 10–25 s after spawn and later ones
-                // 35–70 s apart. Each trip is given 12 s (StalkDetectRange).
+                // 35–70 s apart. Each trip is given 12 s.
                 if (Time.time < nextRoamLadderTime || Time.time < nextLadderSearch) return false;
                 nextLadderSearch = Time.time + 1f;
                 InteractTrigger? visible = FindVisibleLadder();
                 if (visible == null) return false;
                 goalLadder = visible;
-                goalLadderUntil = Time.time + StalkDetectRange;
+                goalLadderUntil = Time.time + 12f;
                 nextRoamLadderTime = Time.time + UnityEngine.Random.Range(35f, 70f);
                 if (currentSearch.inProgress) StopSearch(currentSearch);
             }
@@ -1848,7 +1848,7 @@ namespace ExampleEnemy
         {
             // The rail points are taken 0.2 m × scale back along face. The feet are set no lower
             // than the bottom landing, and the top is set 5 cm above the top landing.
-            float away = FlashTimeNeeded * modelScale; // einen Schritt vor dem Holm, nicht in ihm
+            float away = 0.2f * modelScale; // einen Schritt vor dem Holm, nicht in ihm
             Vector3 bottom = ladder.bottom - ladder.face * away;
             Vector3 top = ladder.top - ladder.face * away;
             bottom.y = Mathf.Max(ladder.bottom.y, ladder.bottomNav.y);
@@ -1895,8 +1895,8 @@ namespace ExampleEnemy
             // 0.8 s enraged. climbLow is the start point when climbing up and the landing when
             // climbing down.
             climbT1 = Mathf.Clamp(Vector3.Distance(climbP0, a) / 3f, 0.3f, 0.9f);
-            climbT2 = Mathf.Max(Vector3.Distance(a, b) / Mathf.Max(speed, 0.5f), FlashTimeNeeded);
-            climbT3 = Mathf.Clamp(Vector3.Distance(b, dest) / StalkSpeed, FlickerHold, 0.9f);
+            climbT2 = Mathf.Max(Vector3.Distance(a, b) / Mathf.Max(speed, 0.5f), 0.2f);
+            climbT3 = Mathf.Clamp(Vector3.Distance(b, dest) / 2.5f, 0.35f, 0.9f);
             climbPhase = 0;
             climbLimbsSet = false;
             openingDoor = false;
@@ -1954,7 +1954,7 @@ namespace ExampleEnemy
             // 0.35 m along face beyond the line that climbA and climbB sit on.
             float dy = climbB.y - climbA.y;
             float u = Mathf.Abs(dy) > 0.01f ? Mathf.Clamp01((y - climbA.y) / dy) : 0f;
-            Vector3 p = Vector3.Lerp(climbA, climbB, u) + climbFace * (FlashTimeNeeded * modelScale + 0.35f) + offset;
+            Vector3 p = Vector3.Lerp(climbA, climbB, u) + climbFace * (0.2f * modelScale + 0.35f) + offset;
             p.y = y;
             return p;
         }
@@ -2174,10 +2174,10 @@ namespace ExampleEnemy
             // Without a hum clip, the next try comes in 30 s.
             if (clip == null) { nextHumTime = Time.time + 30f; return; }
             humSource.clip = clip;
-            humSource.volume = 0.55f;
+            humSource.volume = HumVolume;
             humSource.pitch = UnityEngine.Random.Range(0.97f, 1.03f);
             humSource.Play();
-            WalkieTalkie.TransmitOneShotAudio(humSource, clip, 0.55f);
+            WalkieTalkie.TransmitOneShotAudio(humSource, clip, HumVolume);
             // The next hum comes 3.5–9 s after this clip ends.
             nextHumTime = Time.time + clip.length + UnityEngine.Random.Range(3.5f, 9f);
         }
