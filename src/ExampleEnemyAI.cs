@@ -259,9 +259,9 @@ namespace ExampleEnemy
             openDoorSpeedMultiplier = 1f / DoorOpenSeconds;
             ladderPath = new NavMeshPath();
             nextRoamLadderTime = Time.time + UnityEngine.Random.Range(10f, 25f);
-            if (base.IsServer && DoorMeterField == null)
+            if (IsServer && DoorMeterField == null)
                 Plugin.Logger.LogWarning("DoorLock.enemyDoorMeter nicht gefunden: Tueren gehen ohne die Bewegung der Haende auf.");
-            if (base.IsServer && Plugin.BoundConfig.LightsOut.Value)
+            if (IsServer && Plugin.BoundConfig.LightsOut.Value)
                 LightsOutClientRpc();
 
             // Must be set before the FindDeep calls, which search below model.
@@ -381,11 +381,11 @@ namespace ExampleEnemy
             if (stunNormalizedTimer > 0f)
             {
                 agent.speed = 0f;
-                if (openingDoor && base.IsServer) EndDoor();
+                if (openingDoor && IsServer) EndDoor();
                 return;
             }
 
-            if (base.IsOwner)
+            if (IsOwner)
             {
                 // Flashlight logic for stuff like fleeing when being flashed.
                 CheckFlashlights();
@@ -615,7 +615,7 @@ namespace ExampleEnemy
             // their old spot.
             if (duck < 0.005f || hipsBone == null) return;
             float scale = modelScale;
-            UnityEngine.Vector3 lateral = transform.right;
+            Vector3 lateral = transform.right;
 
             // Fußknöchel behalten Position und Richtung (Füße bleiben am Boden).
             for (int i = 0; i < 2; i++)
@@ -624,11 +624,11 @@ namespace ExampleEnemy
             float lean = DuckLean * duck;
             // Applied on top of the animator's pose. BeginPose takes it back on the next frame, so
             // it does not accumulate.
-            hipsBone.position += UnityEngine.Vector3.down * (0.78f * scale * duck) - transform.forward * (0.25f * scale * duck);
-            hipsBone.rotation = UnityEngine.Quaternion.AngleAxis(lean * 0.55f, lateral) * hipsBone.rotation;
-            if (spineBone != null) spineBone.rotation = UnityEngine.Quaternion.AngleAxis(lean * 0.25f, lateral) * spineBone.rotation;
-            if (chestBone != null) chestBone.rotation = UnityEngine.Quaternion.AngleAxis(lean * 0.2f, lateral) * chestBone.rotation;
-            if (headBone != null) headBone.rotation = UnityEngine.Quaternion.AngleAxis(-lean * 0.5f, lateral) * headBone.rotation;
+            hipsBone.position += Vector3.down * (0.78f * scale * duck) - transform.forward * (0.25f * scale * duck);
+            hipsBone.rotation = Quaternion.AngleAxis(lean * 0.55f, lateral) * hipsBone.rotation;
+            if (spineBone != null) spineBone.rotation = Quaternion.AngleAxis(lean * 0.25f, lateral) * spineBone.rotation;
+            if (chestBone != null) chestBone.rotation = Quaternion.AngleAxis(lean * 0.2f, lateral) * chestBone.rotation;
+            if (headBone != null) headBone.rotation = Quaternion.AngleAxis(-lean * 0.5f, lateral) * headBone.rotation;
 
             // Beine nachziehen, damit die Füße an ihrer Stelle bleiben.
             for (int i = 0; i < 2; i++)
@@ -981,7 +981,7 @@ namespace ExampleEnemy
                     // scale to each side.
                     for (int i = 0; i < 2; i++)
                         planted[i] = transform.position + transform.forward * (1f * modelScale)
-                            + transform.right * (((i == 0 ? -0.45f : 0.45f)) * modelScale) + Vector3.up * height;
+                            + transform.right * ((i == 0 ? -0.45f : 0.45f) * modelScale) + Vector3.up * height;
                 }
                 return;
             }
@@ -1105,7 +1105,7 @@ namespace ExampleEnemy
             public float bulb, glow, helmetBase;
             public float until, nextToggle, nextBuzz;
             public bool off;
-            public UnityEngine.Light? helmet;
+            public Light? helmet;
         }
         /// <summary>
         /// Keyed by flashlight. The starting brightness is kept, so restoring does not compound the
@@ -1948,7 +1948,7 @@ namespace ExampleEnemy
         }
 
         // Punkt an der Leiter in gegebener Höhe, vor dem Holm und seitlich versetzt.
-        UnityEngine.Vector3 RailPoint(float y, UnityEngine.Vector3 offset)
+        Vector3 RailPoint(float y, Vector3 offset)
         {
             // u is the fraction along the rail for height y, and 0 for a flat rail. The point lies
             // 0.35 m along face beyond the line that climbA and climbB sit on.
@@ -1962,7 +1962,7 @@ namespace ExampleEnemy
         void SetClimbLimbs()
         {
             float scale = modelScale;
-            UnityEngine.Vector3 lateral = UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, climbFace);
+            Vector3 lateral = Vector3.Cross(Vector3.up, climbFace);
             float bottomY = Mathf.Min(climbA.y, climbB.y), topY = Mathf.Max(climbA.y, climbB.y);
             bool upward = climbB.y >= climbA.y;
             // Schulterhöhe als Bezug für die Griffe
@@ -1972,7 +1972,7 @@ namespace ExampleEnemy
             float lowFoot = bottomY + 0.8f, highFoot = topY + 0.6f;
             float hiStrip = topY + 0.1f; // Füße höchstens knapp über dem oberen Ende
             float lateralSpread = 0.22f;
-            float footSpread = 0.16f * UnityEngine.Mathf.Min(scale, 1.4f);
+            float footSpread = 0.16f * Mathf.Min(scale, 1.4f);
             if (!climbLimbsSet)
             {
                 climbLimbsSet = true;
@@ -1982,7 +1982,7 @@ namespace ExampleEnemy
                     planted[i] = RailPoint(Mathf.Clamp(railY + (i == 0 ? 0.55f : 0.25f) * scale, lowFoot, highFoot), lateral * (side * lateralSpread));
                     footPlant[i] = RailPoint(Mathf.Clamp(transform.position.y + (i == 0 ? 0f : 0.3f * scale), bottomY, hiStrip), lateral * (side * footSpread) - climbFace * 0.1f);
                 }
-                climbHandTime = climbFootTime = UnityEngine.Time.time;
+                climbHandTime = climbFootTime = Time.time;
                 climbNextHand = 0;
                 climbNextFoot = 1;
                 Sfx("slap", 0.6f);
@@ -1992,7 +1992,7 @@ namespace ExampleEnemy
             // jumps to 0.7 m × scale above the shoulder. Going down, a hand above shoulder + 0.6 m
             // × scale drops to the shoulder. Moves under 15 cm are skipped, and the other hand is
             // tried instead.
-            if (UnityEngine.Time.time - climbHandTime > 0.22f)
+            if (Time.time - climbHandTime > 0.22f)
             {
                 for (int check = 0; check < 2; check++)
                 {
@@ -2036,11 +2036,11 @@ namespace ExampleEnemy
             climbBlend = Mathf.MoveTowards(climbBlend, climbing ? 1f : 0f, Time.deltaTime * 4f);
             climbFeet = Mathf.MoveTowards(climbFeet, climbing && climbPhase == 1 && climbLimbsSet ? 1f : 0f, Time.deltaTime * 5f);
             if (climbBlend < 0.01f) return;
-            UnityEngine.Vector3 lateral = transform.right;
-            if (hipsBone != null) hipsBone.rotation = UnityEngine.Quaternion.AngleAxis(10f * climbBlend, lateral) * hipsBone.rotation;
+            Vector3 lateral = transform.right;
+            if (hipsBone != null) hipsBone.rotation = Quaternion.AngleAxis(10f * climbBlend, lateral) * hipsBone.rotation;
             // On a ladder the head tilts 28° when climbing up and 12° the other way when climbing
             // down.
-            if (headBone != null) headBone.rotation = UnityEngine.Quaternion.AngleAxis((climbB.y >= climbA.y ? -28f : 12f) * climbBlend, lateral) * headBone.rotation;
+            if (headBone != null) headBone.rotation = Quaternion.AngleAxis((climbB.y >= climbA.y ? -28f : 12f) * climbBlend, lateral) * headBone.rotation;
             if (climbFeet < 0.01f) return;
             for (int i = 0; i < 2; i++)
             {
