@@ -516,30 +516,30 @@ namespace ExampleEnemy
             float modelHeight = ModelHeight * scale;
             Vector3 fwd = transform.forward;
             Vector3 eye = transform.position + Vector3.up * 0.5f;
-            float halfWidth = 0.3f * scale + 0.3f;
+            float behind = 0.3f * scale + 0.3f;
             // At scale 1 the probes run from 0.6 m behind to 1.8 m ahead, 0.25 m apart. That is
             // ten steps and eleven probes.
             float probeLength = 0.9f * scale + 0.9f;
 
             float minClear = 99f;
             float minOffset = 0f;
-            int steps = Mathf.CeilToInt((probeLength + halfWidth) / 0.25f);
+            int steps = Mathf.CeilToInt((probeLength + behind) / 0.25f);
             for (int i = 0; i <= steps; i++)
             {
-                float lateral = -halfWidth + (probeLength + halfWidth) * i / steps;
-                Vector3 p = eye + fwd * lateral;
+                float offset = -behind + (probeLength + behind) * i / steps;
+                Vector3 p = eye + fwd * offset;
                 // Each probe point must be reachable from the eye without crossing a wall. A wall
                 // ahead ends the scan, so ceilings beyond it are ignored. A wall behind only skips
                 // that point.
-                if (Mathf.Abs(lateral) > 0.05f)
+                if (Mathf.Abs(offset) > 0.05f)
                 {
                     if (Physics.Linecast(eye, p, Mask, QueryTriggerInteraction.Ignore))
                     {
-                        if (lateral > 0f) break;
+                        if (offset > 0f) break;
                         continue;
                     }
                 }
-                ProbeClearance(p, lateral, modelHeight + 0.6f, ref minClear, ref minOffset);
+                ProbeClearance(p, offset, modelHeight + 0.6f, ref minClear, ref minOffset);
             }
             // Waagerechter Strahl in Kopfhöhe nach vorn
             Vector3 baseCheck = transform.position + Vector3.up * (modelHeight - 0.1f * scale);
@@ -1079,7 +1079,7 @@ namespace ExampleEnemy
             // Winkel im Dreieck Schulter-Ellbogen-Handgelenk
             float Ea = Mathf.Acos(Mathf.Clamp(Vector3.Dot((c - a).normalized, (b - a).normalized), -1f, 1f));
             float Ec = Mathf.Acos(Mathf.Clamp(Vector3.Dot((a - b).normalized, (c - b).normalized), -1f, 1f));
-            float atgoal = Mathf.Acos(Mathf.Clamp(Vector3.Dot((c - a).normalized, (goal - a).normalized), -1f, 1f));
+            float goalAngle = Mathf.Acos(Mathf.Clamp(Vector3.Dot((c - a).normalized, (goal - a).normalized), -1f, 1f));
             // The clamps guard acos against rounding just outside −1..1.
             float Ea2 = Mathf.Acos(Mathf.Clamp((L2 * L2 - L1 * L1 - ad * ad) / (-2f * L1 * ad), -1f, 1f));
             float Ec2 = Mathf.Acos(Mathf.Clamp((ad * ad - L1 * L1 - L2 * L2) / (-2f * L1 * L2), -1f, 1f));
@@ -1090,13 +1090,13 @@ namespace ExampleEnemy
             if (hint != Vector3.zero && (axis.magnitude < 0.02f || Vector3.Dot(axis, hint) <= 0f)) axis = hint;
             else if (axis.magnitude < 0.0001f) axis = Vector3.Cross(c - a, Vector3.up);
             axis.Normalize();
-            Vector3 atgAxis = Vector3.Cross(c - a, goal - a);
+            Vector3 goalAxis = Vector3.Cross(c - a, goal - a);
             upper.rotation = Quaternion.AngleAxis((Ea2 - Ea) * Mathf.Rad2Deg, axis) * upper.rotation;
             lower.rotation = Quaternion.AngleAxis((Ec2 - Ec) * Mathf.Rad2Deg, axis) * lower.rotation;
             // Skipped when the hand already points at the goal, because the cross product is then
             // near zero.
-            if (atgAxis.sqrMagnitude > 1e-8f)
-                upper.rotation = Quaternion.AngleAxis(atgoal * Mathf.Rad2Deg, atgAxis.normalized) * upper.rotation;
+            if (goalAxis.sqrMagnitude > 1e-8f)
+                upper.rotation = Quaternion.AngleAxis(goalAngle * Mathf.Rad2Deg, goalAxis.normalized) * upper.rotation;
         }
 
         // Taschenlampen, die die Figur anleuchten, flackern; die Ausgangshelligkeit wird gemerkt.
@@ -1532,20 +1532,20 @@ namespace ExampleEnemy
         void StartDoor(DoorLock door, Vector3 center)
         {
             // Beruehrpunkt an der Tuerflaeche in Klinkenhoehe bestimmen.
-            Vector3 orgin = transform.position;
-            Vector3 fwd = center - orgin;
+            Vector3 origin = transform.position;
+            Vector3 fwd = center - origin;
             fwd.y = 0f;
             float centerDist = fwd.magnitude;
             fwd = centerDist > 0.05f ? fwd / centerDist : transform.forward;
             float contactDist = centerDist;
-            if (Physics.Raycast(orgin + Vector3.up * DoorHandleHeight, fwd, out RaycastHit hit, centerDist + 0.6f,
+            if (Physics.Raycast(origin + Vector3.up * DoorHandleHeight, fwd, out RaycastHit hit, centerDist + 0.6f,
                 Mask, QueryTriggerInteraction.Ignore))
                 contactDist = Mathf.Clamp(hit.distance, Mathf.Max(centerDist - 0.6f, 0.2f), centerDist + 0.3f);
             float duration = DoorOpenSeconds;
             doorTarget = door;
             // The next door can start only one second after this one is due to finish.
             doorCooldownUntil = Time.time + duration + 1f;
-            Vector3 contact = orgin + fwd * contactDist;
+            Vector3 contact = origin + fwd * contactDist;
             BeginDoor(contact, fwd, duration);
             DoorStartClientRpc(contact, fwd, duration);
         }
@@ -1966,11 +1966,11 @@ namespace ExampleEnemy
             float bottomY = Mathf.Min(climbA.y, climbB.y), topY = Mathf.Max(climbA.y, climbB.y);
             bool upward = climbB.y >= climbA.y;
             // Schulterhöhe als Bezug für die Griffe
-            float railY = upperArm[0] != null ? upperArm[0]!.position.y : transform.position.y + 2.05f * scale;
+            float shoulderY = upperArm[0] != null ? upperArm[0]!.position.y : transform.position.y + 2.05f * scale;
             // Hand grips stay between 0.8 m above the bottom and 0.6 m above the top. Feet stay no
             // higher than 10 cm above the top.
-            float lowFoot = bottomY + 0.8f, highFoot = topY + 0.6f;
-            float hiStrip = topY + 0.1f; // Füße höchstens knapp über dem oberen Ende
+            float lowGrip = bottomY + 0.8f, highGrip = topY + 0.6f;
+            float highFoot = topY + 0.1f; // Füße höchstens knapp über dem oberen Ende
             float lateralSpread = 0.22f;
             float footSpread = 0.16f * Mathf.Min(scale, 1.4f);
             if (!climbLimbsSet)
@@ -1979,8 +1979,8 @@ namespace ExampleEnemy
                 for (int i = 0; i < 2; i++)
                 {
                     float side = i == 0 ? -1f : 1f;
-                    planted[i] = RailPoint(Mathf.Clamp(railY + (i == 0 ? 0.55f : 0.25f) * scale, lowFoot, highFoot), lateral * (side * lateralSpread));
-                    footPlant[i] = RailPoint(Mathf.Clamp(transform.position.y + (i == 0 ? 0f : 0.3f * scale), bottomY, hiStrip), lateral * (side * footSpread) - climbFace * 0.1f);
+                    planted[i] = RailPoint(Mathf.Clamp(shoulderY + (i == 0 ? 0.55f : 0.25f) * scale, lowGrip, highGrip), lateral * (side * lateralSpread));
+                    footPlant[i] = RailPoint(Mathf.Clamp(transform.position.y + (i == 0 ? 0f : 0.3f * scale), bottomY, highFoot), lateral * (side * footSpread) - climbFace * 0.1f);
                 }
                 climbHandTime = climbFootTime = Time.time;
                 climbNextHand = 0;
@@ -1999,9 +1999,9 @@ namespace ExampleEnemy
                     int i = (climbNextHand + check) % 2;
                     float y = planted[i].y;
                     float next = y;
-                    if (upward && y < railY + 0.1f * scale) next = railY + 0.7f * scale;
-                    else if (!upward && y > railY + 0.6f * scale) next = railY;
-                    next = Mathf.Clamp(next, lowFoot, highFoot);
+                    if (upward && y < shoulderY + 0.1f * scale) next = shoulderY + 0.7f * scale;
+                    else if (!upward && y > shoulderY + 0.6f * scale) next = shoulderY;
+                    next = Mathf.Clamp(next, lowGrip, highGrip);
                     if (Mathf.Abs(next - y) < 0.15f) continue;
                     planted[i] = RailPoint(next, lateral * ((i == 0 ? -1f : 1f) * lateralSpread));
                     climbHandTime = Time.time;
@@ -2020,7 +2020,7 @@ namespace ExampleEnemy
                     float next = y;
                     if (upward && y < transform.position.y - 0.02f) next = transform.position.y + 0.45f * scale;
                     else if (!upward && y > transform.position.y + 0.45f * scale) next = transform.position.y;
-                    next = Mathf.Clamp(next, bottomY, hiStrip);
+                    next = Mathf.Clamp(next, bottomY, highFoot);
                     if (Mathf.Abs(next - y) < 0.15f) continue;
                     footPlant[i] = RailPoint(next, lateral * ((i == 0 ? -1f : 1f) * footSpread) - climbFace * 0.1f);
                     climbFootTime = Time.time;
@@ -2203,11 +2203,11 @@ namespace ExampleEnemy
                 curAttack != AttackKind.Lunge && curAttack != AttackKind.Recover)
             {
                 wailToggle = !wailToggle;
-                AudioClip? w = Sounds.Get(wailToggle ? "wail" : "sob");
+                AudioClip? clip = Sounds.Get(wailToggle ? "wail" : "sob");
                 // Wail and sob alternate. Each next clip starts at 93% of the last one's length,
                 // so they overlap slightly.
-                nextWailTime = Time.time + (w != null ? w.length * 0.93f : 2f);
-                if (w != null && creatureVoice != null) creatureVoice.PlayOneShot(w, 1f);
+                nextWailTime = Time.time + (clip != null ? clip.length * 0.93f : 2f);
+                if (clip != null && creatureVoice != null) creatureVoice.PlayOneShot(clip, 1f);
             }
             if (Time.time >= nextCroakTime)
             {
