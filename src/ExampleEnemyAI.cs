@@ -1,11 +1,8 @@
-using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Linq;
 using System.Collections.Generic;
 using GameNetcodeStuff;
-using BepInEx.Bootstrap;
-using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
